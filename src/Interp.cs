@@ -236,7 +236,7 @@ namespace GameSharpInterp
 		/// </summary>
 		int searchLine (int number)
 		{
-			for (int n = 0;; n++) {
+			for (int n = 0;;) {
 				if (n >= src.Length) {
 					return src.Length;
 				}
@@ -389,6 +389,7 @@ namespace GameSharpInterp
 							return true;
 						}
 						flag = true;
+						break;
 					}
 				}
 			} while(flag);
