@@ -72,7 +72,7 @@ namespace GameSharpInterp
 				new UnaryOperation {
 					Name = '\'',
 					Action = delegate(int x, int lastMod) {
-						// Random.Next throws when x is negative.
+						// Random.Next throws when x is negative, and 項 reports it.
 						return random.Next (x);
 					}
 				},
@@ -354,7 +354,12 @@ namespace GameSharpInterp
 						int temp;
 						if (項 (out temp))
 							return true;
-						number = op.Action (temp, lastMod);
+						try {
+							number = op.Action (temp, lastMod);
+						} catch (ArgumentOutOfRangeException) {
+							environ.ErrorNortify (currentLineNumber, "乱数の範囲[" + temp + "]は負です。");
+							return true;
+						}
 						return false;
 					}
 				}
@@ -667,7 +672,10 @@ namespace GameSharpInterp
 						if (式 (out temp)) {
 							return;
 						}
-						// A negative count throws from the String constructor.
+						if (temp < 0) {
+							environ.ErrorNortify (currentLineNumber, "空白の数[" + temp + "]は負です。");
+							return;
+						}
 						environ.OutputString (new String (' ', temp));
 					} else if (src[ip] == '\'') {
 						ip++;
