@@ -23,7 +23,7 @@ namespace GameSharpInterp
 	public delegate ushort InputNumberInvoker ();
 	public delegate void OutputStringInvoker (String str);
 	public delegate void TerminatedInvoker ();
-	public delegate void ErrorNortifyInvoker (int nineNumber, String message);
+	public delegate void ErrorNortifyInvoker (int lineNumber, String message);
 	public delegate String GetSourceInvoker ();
 
 	public class Interp
