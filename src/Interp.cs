@@ -610,14 +610,14 @@ namespace GameSharpInterp
 						}
 					} else if (src[ip] == '"') {
 						ip++;
-						int start2 = ip;
+						int textStart = ip;
 						do {
 							if (src[ip] == '\n') {
 								environ.ErrorNortify (currentLineNumber, "文字列が閉じていません。");
 								return;
 							}
 						} while (src[ip++] != '"');
-						environ.OutputString (src.Substring (start2, ip - start2 - 1));
+						environ.OutputString (src.Substring (textStart, ip - textStart - 1));
 					} else if (src[ip] == '/') {
 						ip++;
 						environ.OutputString ("\r\n");
