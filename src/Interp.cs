@@ -44,8 +44,7 @@ namespace GameSharpInterp
 
 		static Interp ()
 		{
-			var dateTime = DateTime.Now;
-			random = new Random ((int)(dateTime.Ticks));
+			random = new Random ((int)DateTime.Now.Ticks);
 
 			unaryOperations = new UnaryOperation[5] {
 				new UnaryOperation {
@@ -535,7 +534,7 @@ namespace GameSharpInterp
 					} else if (src[ip] == ']') {
 						ip++;
 						if (subroutineStack.Count == 0) {
-							environ.ErrorNortify (currentLineNumber, String.Format ("リターン先がスタックにありません。"));
+							environ.ErrorNortify (currentLineNumber, "リターン先がスタックにありません。");
 							return;
 						}
 						subroutineStackItem line = subroutineStack.Pop ();

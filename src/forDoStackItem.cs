@@ -8,9 +8,6 @@ namespace GameSharpInterp
 	/// </summary>
 	class forDoStackItem
 	{
-		public forDoStackItem ()
-		{
-		}
 		public Boolean isDo;
 		public int restartIP;
 		public Boolean isByte;
